@@ -1,0 +1,3 @@
+using NorvoRio.Remote.Desktop.Capture;
+namespace NorvoRio.Remote.Desktop.Hosting;
+public sealed record CursorUpdate(PointerShape? Shape, bool Visible, int X, int Y);

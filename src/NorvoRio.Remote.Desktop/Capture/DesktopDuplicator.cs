@@ -97,7 +97,7 @@ public sealed partial class DesktopDuplicator : IFrameSource, IDisposable
             return new CaptureResult(false, false, _lastVisible, _lastPointerX, _lastPointerY, null, true);
 
         Result fr = _dup.AcquireNextFrame((uint)timeoutMs, out OutduplFrameInfo info, out IDXGIResource? resource);
-        if (fr.Code == ResultCode.WaitTimeout.Code)
+        if (fr.Code == Vortice.DXGI.ResultCode.WaitTimeout.Code)
             return new CaptureResult(false, false, _lastVisible, _lastPointerX, _lastPointerY, null, false);
         if (fr.Failure)
             return new CaptureResult(false, false, _lastVisible, _lastPointerX, _lastPointerY, null, true);
@@ -138,6 +138,13 @@ public sealed partial class DesktopDuplicator : IFrameSource, IDisposable
         }
 
         return new CaptureResult(changed, moved, _lastVisible, _lastPointerX, _lastPointerY, shape, false);
+    }
+
+    /// <summary>DuplicateOutput1 me formatin e sipërfaqes; null kur dështon.</summary>
+    private static IDXGIOutputDuplication? DuplicateOutput1(IDXGIOutput5 output, ID3D11Device device)
+    {
+        try { return output.DuplicateOutput1(device, [Format.B8G8R8A8_UNorm]); }
+        catch (SharpGenException) { return null; }
     }
 
     private unsafe PointerShape? ReadPointerShape(int size)

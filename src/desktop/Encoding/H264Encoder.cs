@@ -356,7 +356,7 @@ public sealed class H264Encoder : IDisposable
         lock (_gpu.ContextLock)
         {
             _gpu.Context.CopyResource(_staging, nv12);
-            var map = _gpu.Context.Map(_staging, 0, MapMode.Read, MapFlags.None);
+            var map = _gpu.Context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             try
             {
                 var src = (byte*)map.DataPointer;

@@ -10,7 +10,7 @@ namespace NorvoRio.Remote.Core.Streaming;
 /// </summary>
 public sealed class VideoSender
 {
-    public const int HeaderSize = 17;
+    private const int HeaderSize = 17;
     private const int Window = 4;
     private const int MinBitrate = 300_000;
 

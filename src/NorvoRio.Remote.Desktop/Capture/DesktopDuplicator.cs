@@ -76,19 +76,22 @@ public sealed partial class DesktopDuplicator : IFrameSource, IDisposable
             _surface?.Dispose();
             Width = (int)desc.ModeDescription.Width;
             Height = (int)desc.ModeDescription.Height;
-            _surface = _gpu.Device.CreateTexture2D(new Texture2DDescription
-            {
-                Width = (uint)Width,
-                Height = (uint)Height,
-                MipLevels = 1,
-                ArraySize = 1,
-                Format = Format.B8G8R8A8_UNorm,
-                SampleDescription = new SampleDescription(1, 0),
-                Usage = ResourceUsage.Default,
-                BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget
-            });
+            _surface = _gpu.Device.CreateTexture2D(SurfaceDescription(Width, Height));
         }
     }
+
+    /// <summary>Përshkrimi i sipërfaqes BGRA të kapjes.</summary>
+    internal static Texture2DDescription SurfaceDescription(int width, int height) => new()
+    {
+        Width = (uint)width,
+        Height = (uint)height,
+        MipLevels = 1,
+        ArraySize = 1,
+        Format = Format.B8G8R8A8_UNorm,
+        SampleDescription = new SampleDescription(1, 0),
+        Usage = ResourceUsage.Default,
+        BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget
+    };
 
     /// <summary>Pret një frame-i; kthen mbi frame-in e fundit, desktop-shape/kursor-note.</summary>
     public CaptureResult Acquire(int timeoutMs)

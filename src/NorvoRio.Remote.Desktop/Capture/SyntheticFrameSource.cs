@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using NorvoRio.Remote.Desktop.Gpu;
 using Vortice.Direct3D11;
-using Vortice.DXGI;
 
 namespace NorvoRio.Remote.Desktop.Capture;
 
@@ -29,17 +28,7 @@ public sealed class SyntheticFrameSource : IFrameSource
         _gpu = gpu;
         Width = width;
         Height = height;
-        _surface = gpu.Device.CreateTexture2D(new Texture2DDescription
-        {
-            Width = (uint)width,
-            Height = (uint)height,
-            MipLevels = 1,
-            ArraySize = 1,
-            Format = Format.B8G8R8A8_UNorm,
-            SampleDescription = new SampleDescription(1, 0),
-            Usage = ResourceUsage.Default,
-            BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget
-        });
+        _surface = gpu.Device.CreateTexture2D(DesktopDuplicator.SurfaceDescription(width, height));
         _pattern = new byte[width * 2 * height * 4];
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width * 2; x++)

@@ -281,6 +281,8 @@ public sealed class H264Encoder : IDisposable
     /// <summary>Pret deri në <paramref name="timeoutMs"/> derisa të arrihet "input i lejuar". Kthen false kur s'u arrit në kohë.</summary>
     public bool WaitForInput(int timeoutMs)
     {
+        // Sinjalet e kredive që Encode i ka konsumuar tashmë hidhen, që Wait të presë një kredi të re.
+        while (_creditSignal.Wait(0)) { }
         if (CanAcceptInput) return true;
         _creditSignal.Wait(timeoutMs);
         return CanAcceptInput;

@@ -53,8 +53,8 @@ public sealed class Nv12Converter : IDisposable
             Usage = VideoUsage.OptimalSpeed
         };
 
-        vdResult(_vd.CreateVideoProcessorEnumerator(ref contentDesc, out _enum));
-        vdResult(_vd.CreateVideoProcessor(_enum, 0, out _vp));
+        ThrowIfFailed(_vd.CreateVideoProcessorEnumerator(ref contentDesc, out _enum));
+        ThrowIfFailed(_vd.CreateVideoProcessor(_enum, 0, out _vp));
 
         // BT.709 limited-range si dalje.
         _vc.VideoProcessorSetStreamColorSpace(_vp, 0, new VideoProcessorColorSpace
@@ -99,7 +99,7 @@ public sealed class Nv12Converter : IDisposable
             {
                 ViewDimension = VideoProcessorOutputViewDimension.Texture2D
             };
-            vdResult(_vd.CreateVideoProcessorOutputView(_pool[i], _enum, ovd, out _outViews[i]));
+            ThrowIfFailed(_vd.CreateVideoProcessorOutputView(_pool[i], _enum, ovd, out _outViews[i]));
         }
     }
 
@@ -116,7 +116,7 @@ public sealed class Nv12Converter : IDisposable
                 ViewDimension = VideoProcessorInputViewDimension.Texture2D,
                 Texture2D = new Texture2DVideoProcessorInputView { MipSlice = 0, ArraySlice = 0 }
             };
-            vdResult(_vd.CreateVideoProcessorInputView(bgra, _enum, ivd, out _inView));
+            ThrowIfFailed(_vd.CreateVideoProcessorInputView(bgra, _enum, ivd, out _inView));
             _lastInput = bgra;
         }
 
@@ -134,7 +134,7 @@ public sealed class Nv12Converter : IDisposable
             _vc.VideoProcessorSetOutputTargetRect(_vp, true,
                 new RawRect(0, 0, OutputWidth, OutputHeight));
 
-            vdResult(_vc.VideoProcessorBlt(_vp, _outViews[idx], 0, 1, new[] { stream }));
+            ThrowIfFailed(_vc.VideoProcessorBlt(_vp, _outViews[idx], 0, 1, new[] { stream }));
         }
         return _pool[idx];
     }
@@ -148,5 +148,5 @@ public sealed class Nv12Converter : IDisposable
         _enum?.Dispose();
     }
 
-    private static void vdResult(SharpGen.Runtime.Result r) => r.CheckError();
+    private static void ThrowIfFailed(SharpGen.Runtime.Result r) => r.CheckError();
 }

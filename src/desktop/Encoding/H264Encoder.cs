@@ -310,7 +310,7 @@ public sealed class H264Encoder : IDisposable
         try
         {
             sample.SampleTime = timestamp100ns;
-            sample.SampleDuration = (long)(10_000_000L / Fps);
+            sample.SampleDuration = 10_000_000L / Fps;
 
             if (IsHardware)
             {

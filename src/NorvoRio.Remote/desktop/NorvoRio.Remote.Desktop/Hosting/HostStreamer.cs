@@ -120,7 +120,7 @@ public sealed class HostStreamer : IDisposable
                 if (pipe is null || pipe.MonitorIndex != want)
                 {
                     if (now < retryAt) { Thread.Sleep(50); continue; }
-                    pipe?.Dispose(); pipe = null!;
+                    pipe?.Dispose(); pipe = null;
                     InputDesktop.SwitchThreadToInputDesktop();
                     _monitors = Monitors.Enumerate();
                     if (want >= _monitors.Count) want = _requestedMonitor = 0;
@@ -138,7 +138,7 @@ public sealed class HostStreamer : IDisposable
                 }
 
                 var res = pipe.Duplicator.Acquire(0);
-                if (res.Lost) { pipe.Dispose(); pipe = null!; retryAt = now + Stopwatch.Frequency / 10; continue; }
+                if (res.Lost) { pipe.Dispose(); pipe = null; retryAt = now + Stopwatch.Frequency / 10; continue; }
                 if (res.NewShape is not null || res.PointerMoved)
                     _onCursor(new CursorUpdate(res.NewShape, res.PointerVisible, res.PointerX, res.PointerY));
                 if (res.DesktopChanged) { dirty = true; forceAt = now; refreshes = 2; }
@@ -147,11 +147,11 @@ public sealed class HostStreamer : IDisposable
                 if (bps != 0)
                 {
                     _pendingBitrate = 0;
-                    double want2 = ScaleFor(bps, pipe.Duplicator.Width, scale);
-                    if (want2 != scale && Stopwatch.GetElapsedTime(lastRescale, now).TotalSeconds > 5)
+                    double wantScale = ScaleFor(bps, pipe.Duplicator.Width, scale);
+                    if (wantScale != scale && Stopwatch.GetElapsedTime(lastRescale, now).TotalSeconds > 5)
                     {
-                        scale = want2; lastRescale = now;
-                        pipe.Dispose(); pipe = null!;
+                        scale = wantScale; lastRescale = now;
+                        pipe.Dispose(); pipe = null;
                         continue;
                     }
                     pipe.Encoder.SetBitrate(bps);
@@ -192,7 +192,7 @@ public sealed class HostStreamer : IDisposable
             }
             catch (Exception ex)
             {
-                pipe?.Dispose(); pipe = null!;
+                pipe?.Dispose(); pipe = null;
                 string? msg = ex is SharpGen.Runtime.SharpGenException { ResultCode.Code: unchecked((int)0x80070005) }
                     ? "Ekrani aktual është i mbrojtur nga Windows-i (UAC ose ekrani i hyrjes). Shfaqet vetëm kur NorvoRio Connect punon si shërbim."
                     : "Kapja e ekranit dështoi: " + ex.Message;
@@ -223,12 +223,12 @@ public sealed class HostStreamer : IDisposable
             using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
             factory.EnumAdapters1((uint)mon.AdapterIndex, out var adapter).CheckError();
             var gpu = new GpuDevice(adapter);
-            IFrameSource src = null!;
-            Nv12Converter conv = null!;
+            IFrameSource? src = null;
+            Nv12Converter? conv = null;
             try
             {
                 src = Environment.GetEnvironmentVariable("PDR_SYNTHETIC") == "1"
-                    ? (IFrameSource)new SyntheticFrameSource(gpu, 1920, 1080)
+                    ? new SyntheticFrameSource(gpu, 1920, 1080)
                     : new DesktopDuplicator(gpu, mon);
                 bool rotated = mon.RotationDegrees is 90 or 270;
                 int srcW = rotated ? src.Height : src.Width;
